@@ -515,7 +515,7 @@ namespace ShellCore
             if (request.Body.TryGetValue("keys", out named) && named != null)
             {
                 keys = new List<string>();
-                object[] items = named as object[];
+                System.Collections.IList items = named as System.Collections.IList;
                 if (items != null) foreach (object item in items) keys.Add(Convert.ToString(item));
                 else keys.Add(Convert.ToString(named));
             }

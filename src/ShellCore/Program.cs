@@ -19,6 +19,129 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace ShellCore
 {
+    internal enum LaunchMode
+    {
+        Window,
+        Update,
+        Api,
+        Help
+    }
+
+    internal static class Program
+    {
+        private const string NativeFolder = "native";
+
+        // --sandbox=DIR：数据根改到 DIR（不安装、不碰用户主目录）
+        internal static string Sandbox;
+
+        internal static string CurrentMode { get; private set; }
+
+        internal static string AppVersion
+        {
+            get { return typeof(Program).Assembly.GetName().Version.ToString(); }
+        }
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        internal static extern bool SetDllDirectory(string path);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        internal static extern IntPtr LoadLibrary(string path);
+
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            // 先定数据根：Store/Log 的路径在类型加载时即固定
+            Sandbox = CommandLine.Parse(args).Sandbox;
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            SqliteRuntime.EnsureReady();
+            UpdateSigning.LogFingerprint();
+
+            int early = 共用安装.安装核心.启动(安装配置.当前, args);
+            if (early >= 0)
+            {
+                return early;
+            }
+
+            CommandLine line = CommandLine.Parse(args);
+            CurrentMode = line.Mode.ToString().ToLowerInvariant();
+            if (line.Error != null)
+            {
+                Tell(line, line.Error + "\r\n" + CommandLine.UsageText(), MessageBoxIcon.Warning);
+                return Installer.ExitArgument;
+            }
+            if (line.Mode == LaunchMode.Help)
+            {
+                Tell(line, CommandLine.UsageText(), MessageBoxIcon.Information);
+                return Installer.ExitOk;
+            }
+            if (line.Mode == LaunchMode.Update)
+            {
+                return Installer.Execute(line);
+            }
+            if (line.Mode == LaunchMode.Api)
+            {
+                if (!LocalApi.Start())
+                {
+                    return Installer.ExitOther;
+                }
+                // 无界面常驻，直到进程被结束
+                Thread.Sleep(Timeout.Infinite);
+            }
+
+            LocalApi.Start();
+            Application.Run(new MainForm(line));
+            return Installer.ExitOk;
+        }
+
+        private static void Tell(CommandLine line, string text, MessageBoxIcon icon)
+        {
+            LogCategory("系统", icon == MessageBoxIcon.Warning ? "WARN" : "INFO", text);
+            if (!line.Silent)
+            {
+                MessageBox.Show(text, "械数集团", MessageBoxButtons.OK, icon);
+            }
+        }
+
+        internal static void LogCategory(string category, string level, string message)
+        {
+            Log.Write(category, level, message);
+        }
+
+        internal static string[] NativeLoaderRoots()
+        {
+            return new string[] { ShellConfig.HomeRoot(), Path.GetTempPath() };
+        }
+
+        internal static string NativeLoaderDir(string root)
+        {
+            return Path.Combine(root, "FennoVel", NativeFolder);
+        }
+
+        internal static void ExtractNative(string resource, string dir, string fileName)
+        {
+            byte[] bytes;
+            using (Stream stream = typeof(Program).Assembly.GetManifestResourceStream(resource))
+            using (MemoryStream buffer = new MemoryStream())
+            {
+                if (stream == null)
+                {
+                    throw new FileNotFoundException("程序缺少内嵌资源：" + resource);
+                }
+                stream.CopyTo(buffer);
+                bytes = buffer.ToArray();
+            }
+            Directory.CreateDirectory(dir);
+            string target = Path.Combine(dir, fileName);
+            // 已释放且内容相同则不重写（已加载的库可能被占用）
+            if (File.Exists(target) && File.ReadAllBytes(target).SequenceEqual(bytes))
+            {
+                return;
+            }
+            File.WriteAllBytes(target, bytes);
+        }
+    }
+
     internal sealed class CommandLine
     {
         internal LaunchMode Mode;

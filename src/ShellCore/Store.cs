@@ -1154,6 +1154,8 @@ namespace ShellCore
                     // The logs writer is closed first so its open handle does not block the copy.
                     Log.CloseForMaintenance();
                 }
+                // 连接池里空闲的连接仍持有库文件，替换前一并关闭。
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 // Old -wal and -shm files are removed so SQLite does not apply a stale WAL to the
                 // restored file. They are removed again after the copy.
                 RemoveSidecars(def.File);
