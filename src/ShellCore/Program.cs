@@ -108,6 +108,7 @@ namespace ShellCore
             Log.Write(category, level, message);
         }
 
+        // 本机应用数据目录（--sandbox 时为沙盒目录），其次临时目录
         internal static string[] NativeLoaderRoots()
         {
             return new string[] { ShellConfig.HomeRoot(), Path.GetTempPath() };
