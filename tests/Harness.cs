@@ -103,10 +103,10 @@ namespace FennoVel.Tests
             return process;
         }
 
-        /// <summary>Runs FennoVel.exe to its end and returns the exit code.</summary>
-        internal static int Run(Dirs dirs, string arguments)
+        /// <summary>Runs FennoVel.exe (the build's, unless another copy is named) to its end and returns the exit code.</summary>
+        internal static int Run(Dirs dirs, string arguments, string exe = null)
         {
-            using (Process process = Start(Exe, arguments, dirs))
+            using (Process process = Start(exe ?? Exe, arguments, dirs))
             {
                 Assert.True(process.WaitForExit(120000), "FennoVel.exe " + arguments + " did not end");
                 return process.ExitCode;
@@ -187,7 +187,7 @@ namespace FennoVel.Tests
         }
     }
 
-    /// <summary>FennoVel.exe --api --sandbox=DIR, as a user starts it; one process per test class.</summary>
+    /// <summary>FennoVel.exe --api --sandbox=DIR from a lone copy, as a user starts it; one process per test class.</summary>
     public class ApiProcess : IDisposable
     {
         internal readonly Dirs Dirs = new Dirs();
@@ -199,7 +199,11 @@ namespace FennoVel.Tests
         internal void Start(string server)
         {
             Dirs.PointAt(server);
-            process = Shell.Start(Shell.Exe, "--api --sandbox=\"" + Dirs.Sandbox + "\"", Dirs);
+            // A copy alone in an empty folder, as the installer and the client update leave it.
+            string alone = Path.Combine(Dirs.Root, "alone", "FennoVel.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(alone));
+            File.Copy(Shell.Exe, alone);
+            process = Shell.Start(alone, "--api --sandbox=\"" + Dirs.Sandbox + "\"", Dirs);
             // The API takes 38471 or the next free port; ours is the one that takes our token.
             Assert.True(Shell.Until(delegate
             {

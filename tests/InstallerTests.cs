@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -46,13 +47,26 @@ namespace FennoVel.Tests
                     string log = Path.Combine(dirs.Temp, "安装核心-ElvonorGroup", "明细.log");
                     Assert.Contains("快捷方式创建失败", File.ReadAllText(log));
 
+                    // The installed copy stands alone: a plain start opens the window on the embedded site.
+                    using (Process window = Shell.Start(installed, "", dirs))
+                    {
+                        string sites = Path.Combine(dirs.Home, ".local", "share", "FennoVel", "site");
+                        Assert.True(Shell.Until(() => Directory.Exists(sites) && Directory.GetDirectories(sites, "embedded-*").Length == 1), "the installed copy showed no site");
+                        Assert.False(window.HasExited);
+                        window.Kill();
+                        window.WaitForExit();
+                    }
+
+                    // As the registration's UninstallString: the installed copy hands over to its copy in the temp folder.
                     Directory.CreateDirectory(documents);
-                    Assert.Equal(Installer.ExitOk, Shell.Run(dirs, "--uninstall --silent"));
+                    Assert.Equal(Installer.ExitOk, Shell.Run(dirs, "--uninstall --silent", installed));
+                    string receiptFile = Path.Combine(dirs.Temp, "安装核心-ElvonorGroup", "卸载自检.json");
+                    Assert.True(Shell.Until(() => File.Exists(receiptFile), 120000), "the uninstall wrote no receipt");
                     Assert.Null(OpenRegistration());
                     Assert.False(Directory.Exists(Path.GetDirectoryName(installed)));
                     Assert.True(Directory.Exists(documents));
 
-                    string receipt = File.ReadAllText(Path.Combine(dirs.Temp, "安装核心-ElvonorGroup", "卸载自检.json"));
+                    string receipt = File.ReadAllText(receiptFile);
                     Dictionary<string, object> checks = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(receipt);
                     Assert.Equal(true, checks["成功"]);
                     Dictionary<string, string> items = ((System.Collections.IEnumerable)checks["检查"]).Cast<Dictionary<string, object>>()

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows kernel32, user32 and advapi32 entries that FennoVel.exe P/Invokes, for
- * machines without Windows. FennoVel.exe.config's dllmap sends those DLLs here under Mono. Only the
+ * machines without Windows. setup.sh maps those DLLs here in Mono's machine configuration. Only the
  * entries that are called exist, under their Windows names: LoadLibraryW really loads the library
  * (dlopen); the rest answer as a system without these facilities does.
  */
@@ -28,9 +28,9 @@ static char *utf8(const uint16_t *text)
 }
 
 /*
- * RTLD_LOCAL, not RTLD_GLOBAL: SQLitePCLRaw then loads its own copy of SQLite from the runtimes
- * folder, and a global first copy would capture that copy's internal calls (its state stays
- * uninitialised and sqlite3_open_v2 crashes).
+ * The SQLite that SqliteRuntime extracts has the SONAME libe_sqlite3.so, so Mono's later
+ * DllImport("e_sqlite3") of SQLitePCLRaw's provider gets this same copy, as Windows finds a loaded
+ * DLL by its name.
  */
 void *LoadLibraryW(const uint16_t *path)
 {
