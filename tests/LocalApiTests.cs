@@ -142,10 +142,19 @@ namespace FennoVel.Tests
             Assert.True(File.Exists(file));
             Assert.Equal(ShellCore.Store.Hash(file), backup["sha256"]);
 
+            // The backup holds the token that this rotation retires.
+            string retired = api.Token;
+            api.Post("/api/system/token/rotate");
             api.Post("/api/settings/set", "{\"key\":\"界面主题\",\"value\":\"跟随系统\"}");
             Reply restored = api.Post("/api/db/restore", "{\"name\":\"shell\",\"file\":\"" + backup["file"] + "\"}");
             Assert.Equal(200, restored.Status);
+            Assert.Equal(200, api.Call("GET", "/api/system/info").Status);
+            Assert.Equal(401, Http.Send("GET", "http://127.0.0.1:" + api.Port + "/api/system/info", null, retired).Status);
             Assert.Equal("浅色", Setting("界面主题"));
+
+            // A backup restores only the database it was made from.
+            Assert.Equal("DB_RESTORE_FAILED", api.Post("/api/db/restore", "{\"name\":\"logs\",\"file\":\"" + backup["file"] + "\"}").Code);
+            Assert.NotEmpty(Items(api.Post("/api/service/logs", "{\"keyword\":\"本地接口已启动\"}")));
         }
 
         [Fact]

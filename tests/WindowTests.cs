@@ -3,7 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using ShellCore;
@@ -82,6 +84,19 @@ namespace FennoVel.Tests
             Assert.Equal("FAILED", Code(Call("9", "toast", "{}")));
             Assert.Equal("FAILED", Code(Call("10", "saveFile", "{\"name\":\"a.txt\",\"dataUrl\":\"data:text/plain;base64,@@@\"}")));
             Assert.Null(Call(null, "getInfo", "{}"));
+        }
+
+        [Fact]
+        public void ToastClosesAfterTwoSecondsAndItsTimerStops()
+        {
+            Assert.Contains(",true,", Call("15", "toast", "{\"text\":\"已保存\"}"));
+            ToastForm toast = null;
+            Ui.Do(form, delegate { toast = Application.OpenForms.OfType<ToastForm>().Single(); });
+            Timer timer = (Timer)typeof(ToastForm).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(toast);
+            Assert.True(Shell.Until(() => toast.IsDisposed, 5000), "the notice did not close");
+            bool ticking = true;
+            Ui.Do(form, delegate { ticking = timer.Enabled; });
+            Assert.False(ticking);
         }
 
         [Fact]

@@ -569,16 +569,20 @@ namespace ShellCore
 
         private static Dictionary<string, object> UpdateInfo(ApiRequest request)
         {
-            return new Dictionary<string, object>
+            // The progress fields are read under UpdateSync, as in UpdateStatus.
+            lock (UpdateSync)
             {
-                { "activeVersion", SiteUpdater.ActiveVersion() ?? string.Empty },
-                { "currentVersion", SiteUpdater.CurrentVersion() },
-                { "versions", SiteUpdater.CachedVersions() },
-                { "cacheBytes", SiteUpdater.CacheBytes() },
-                { "lastCheckAt", lastCheckAt.HasValue ? lastCheckAt.Value.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) : string.Empty },
-                { "state", updateState },
-                { "lastReceipt", lastReceipt }
-            };
+                return new Dictionary<string, object>
+                {
+                    { "activeVersion", SiteUpdater.ActiveVersion() ?? string.Empty },
+                    { "currentVersion", SiteUpdater.CurrentVersion() },
+                    { "versions", SiteUpdater.CachedVersions() },
+                    { "cacheBytes", SiteUpdater.CacheBytes() },
+                    { "lastCheckAt", lastCheckAt.HasValue ? lastCheckAt.Value.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) : string.Empty },
+                    { "state", updateState },
+                    { "lastReceipt", lastReceipt }
+                };
+            }
         }
 
         private static object UpdateManifest(ApiRequest request)

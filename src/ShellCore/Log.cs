@@ -100,10 +100,10 @@ namespace ShellCore
                     }
                     catch
                     {
-                        // A failed insert drops the connection but leaves initialized set. From
-                        // then on, writes stop at EnsureInitialized until CloseForMaintenance
-                        // runs.
+                        // A failed insert drops the connection and clears initialized, so the
+                        // next write reopens it through the normal path.
                         ReleaseConnection();
+                        initialized = false;
                     }
                 }
             }

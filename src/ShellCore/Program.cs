@@ -639,7 +639,11 @@ namespace ShellCore
                 return;
             }
 
-            ShowInfo(owner, "更新包已校验，程序即将自动重启完成更新。", MessageBoxIcon.Information);
+            // Shown and answered before the exit; ShowInfo only queues it.
+            OnUiSync(owner, delegate
+            {
+                MessageBox.Show(owner, "更新包已校验，程序即将自动重启完成更新。", "械数集团", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            });
             Environment.Exit(0);
         }
 

@@ -1219,6 +1219,10 @@ namespace ShellCore
                 TryDeleteFile(destination);
                 existing = 0;
             }
+            // A file already at the expected size, left by a run that stopped before verifying it,
+            // has nothing left to fetch (a Range request past its end fails). The caller's size
+            // and hash check then keeps or removes it.
+            if (expectedSize > 0 && existing == expectedSize) return;
             try
             {
                 var request = CreateRequest(url);

@@ -1144,11 +1144,21 @@ namespace ShellCore
                 message = "备份文件不存在：" + leaf;
                 return false;
             }
+            // Backup names start with their database's name, so another database's file, with
+            // other tables, never replaces this one.
+            if (!leaf.StartsWith(def.Name + "-", StringComparison.OrdinalIgnoreCase))
+            {
+                message = "备份文件不属于" + def.Label + "：" + leaf;
+                return false;
+            }
             try
             {
                 // The backup is checked before anything is changed. If the check fails, the live
                 // database stays as it was.
                 VerifyIntegrity(source);
+                // The token in force is kept across a shell restore: the backup may predate a
+                // rotation, and its tokens must not become valid again.
+                string token = string.Equals(def.Name, "shell", StringComparison.Ordinal) ? ActiveToken() : null;
                 if (string.Equals(def.Name, "logs", StringComparison.Ordinal))
                 {
                     // The logs writer is closed first so its open handle does not block the copy.
@@ -1164,6 +1174,18 @@ namespace ShellCore
                 // A second check runs on the copied file in place. A failure here is reported and
                 // audited as a failed restore.
                 VerifyIntegrity(def.File);
+                if (token != null)
+                {
+                    using (Microsoft.Data.Sqlite.SqliteConnection connection = Open())
+                    using (Microsoft.Data.Sqlite.SqliteCommand command = connection.CreateCommand())
+                    {
+                        command.CommandText = "UPDATE tokens SET active=0, revoked_at=@ts WHERE active=1;" +
+                            "INSERT INTO tokens (token, created_at, revoked_at, active) VALUES (@t, @ts, NULL, 1);";
+                        command.Parameters.AddWithValue("@t", token);
+                        command.Parameters.AddWithValue("@ts", Now());
+                        command.ExecuteNonQuery();
+                    }
+                }
                 Audit("数据库恢复", def.Name + " ← " + leaf, "成功", "WARN");
                 return true;
             }

@@ -35,7 +35,7 @@ namespace ShellCore
             ClientSize = new Size(width, label.PreferredHeight + 20);
             label.Location = new Point(18, 10);
             timer.Interval = DurationMs;
-            timer.Tick += (s, e) => Close();
+            timer.Tick += (s, e) => { timer.Dispose(); Close(); };
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace ShellCore
             toast.Location = new Point(area.Left + (area.Width - toast.Width) / 2, area.Bottom - toast.Height - 90);
             toast.Show(owner);
             // The timer starts only after Show, so the 2 s lifetime counts from when the notice
-            // appears. Each tick closes the form.
+            // appears. Its one tick disposes it, which stops it, and closes the form.
             toast.timer.Start();
         }
     }

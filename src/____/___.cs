@@ -308,7 +308,9 @@ namespace 共用安装
             名称.ForeColor = 界面.主文字;
             英文.ForeColor = 界面.次文字;
             // Uses the stored status colour rather than the default, so an error or success colour
-            // survives a theme change.
+            // survives a theme change. While the setup runs it is the secondary colour, taken
+            // again from the new theme.
+            if (运行中) 状态色 = 界面.次文字;
             状态.ForeColor = 状态色;
             轨道.BackColor = 界面.轨道;
             填充.BackColor = 界面.强调;
@@ -601,8 +603,17 @@ namespace 共用安装
             询问.ForeColor = 询问提醒 ? 界面.提醒 : 界面.次文字;
             轨道.BackColor = 界面.轨道;
             填充.BackColor = 界面.强调;
-            确认.Invalidate();
-            取消.Invalidate();
+            // The buttons took their colours at construction, so the new theme's are set again.
+            确认.BackColor = 界面.背景;
+            确认.ForeColor = 界面.强调;
+            确认.FlatAppearance.BorderColor = 界面.强调;
+            确认.FlatAppearance.MouseOverBackColor = 界面.面板;
+            确认.FlatAppearance.MouseDownBackColor = 界面.面板;
+            取消.BackColor = 界面.背景;
+            取消.ForeColor = 界面.次文字;
+            取消.FlatAppearance.BorderColor = 界面.描边;
+            取消.FlatAppearance.MouseOverBackColor = 界面.面板;
+            取消.FlatAppearance.MouseDownBackColor = 界面.面板;
             关闭.Invalidate();
             Invalidate(true);
         }

@@ -649,7 +649,8 @@ namespace 共用安装
                 string 规范;
                 try { 规范 = Path.GetFullPath(目录).TrimEnd('\\'); }
                 catch { continue; }
-                if (保留集.Contains(规范)) { continue; }
+                // 保留路径本身或其所在的目录都不删
+                if (保留集.Contains(规范) || 保留集.Exists(保留 => 在目录内(保留, 规范))) { continue; }
                 if (结果.Contains(规范)) { continue; }
                 结果.Add(规范);
             }
@@ -775,7 +776,7 @@ namespace 共用安装
                 {
                     using (RegistryKey 基 = RegistryKey.OpenBaseKey(根, 视图))
                     {
-                        if (基.OpenSubKey(子键) == null) { return true; }
+                        using (RegistryKey 键 = 基.OpenSubKey(子键)) { if (键 == null) { return true; } }
                         基.DeleteSubKeyTree(子键, false);
                     }
                 }
@@ -814,12 +815,15 @@ namespace 共用安装
                 信息.RedirectStandardError = true;
                 using (Process 进程 = Process.Start(信息))
                 {
-                    输出 = 进程.StandardOutput.ReadToEnd();
+                    // 两路输出都在后台读完，子进程不会因管道写满而卡住，超时照常生效
+                    System.Threading.Tasks.Task<string> 读取 = 进程.StandardOutput.ReadToEndAsync();
+                    进程.BeginErrorReadLine();
                     if (!进程.WaitForExit(超时毫秒))
                     {
                         try { 进程.Kill(); } catch { }
                         return -1;
                     }
+                    输出 = 读取.Result;
                     return 进程.ExitCode;
                 }
             }
@@ -1255,8 +1259,13 @@ namespace 共用安装
                 信息.UseShellExecute = true;
                 信息.Verb = "runas";
                 信息.WorkingDirectory = Path.GetDirectoryName(当前程序路径());
-                Process.Start(信息);
-                return 0;
+                using (Process 进程 = Process.Start(信息))
+                {
+                    // 静默时等提权副本结束，带回它的安装结果
+                    if (进程 == null || Array.IndexOf(参数, "--silent") < 0) { return 0; }
+                    进程.WaitForExit();
+                    return 进程.ExitCode;
+                }
             }
             catch { return 继续启动; }
         }

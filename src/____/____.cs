@@ -91,7 +91,7 @@ namespace 共用安装
 				var 目录 = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu);
 				if (string.IsNullOrEmpty(目录))
 				{
-					目录 = @"C:\ProgramData\Microsoft\Windows\Start Menu\Programs";
+					目录 = @"C:\ProgramData\Microsoft\Windows\Start Menu";
 				}
 				// CommonStartMenu is the Start Menu folder itself, so "Programs" is appended to
 				// reach the folder where start-menu shortcuts are listed.
