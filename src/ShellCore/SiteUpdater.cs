@@ -1151,11 +1151,11 @@ namespace ShellCore
 
         private static long[] SplitVersion(string version)
         {
-            var version2 = (version ?? string.Empty).Trim();
+            var trimmed = (version ?? string.Empty).Trim();
             // A null, empty or all-blank version throws FormatException, so IsNumericVersion
             // reports false for it.
-            if (version2.Length == 0) throw new FormatException("版本号为空");
-            var parts = version2.Split('.');
+            if (trimmed.Length == 0) throw new FormatException("版本号为空");
+            var parts = trimmed.Split('.');
             var result = new long[parts.Length];
             for (var i = 0; i < parts.Length; i++)
             {

@@ -960,9 +960,9 @@ namespace ShellCore
                 int affected = SetSetting(key, value, out error);
                 if (affected > 0)
                 {
-                    SettingDef def2 = FindSetting(key);
+                    SettingDef setting = FindSetting(key);
                     newValue = value;
-                    if (def2 != null)
+                    if (setting != null)
                     {
                         // 回显归一化后的值（布尔只回 true/false）。
                         newValue = ReadSetting(key);

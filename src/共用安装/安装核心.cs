@@ -486,11 +486,11 @@ namespace 共用安装
         private static void 清理注册表(产品安装配置 配置, List<检查项> 检查)
         {
             // 卸载键：双视图清理
-            RegistryHive[] 根s = new RegistryHive[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser };
-            RegistryView[] 视图s = new RegistryView[] { RegistryView.Registry64, RegistryView.Registry32 };
-            foreach (RegistryHive 根 in 根s)
+            RegistryHive[] 根组 = new RegistryHive[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser };
+            RegistryView[] 视图组 = new RegistryView[] { RegistryView.Registry64, RegistryView.Registry32 };
+            foreach (RegistryHive 根 in 根组)
             {
-                foreach (RegistryView 视图 in 视图s)
+                foreach (RegistryView 视图 in 视图组)
                 {
                     删除键树(根, 视图, 配置.卸载键路径);
                 }
@@ -504,9 +504,9 @@ namespace 共用安装
             foreach (string 键 in 键组)
             {
                 if (string.IsNullOrEmpty(键)) { continue; }
-                foreach (RegistryHive 根 in 根s)
+                foreach (RegistryHive 根 in 根组)
                 {
-                    foreach (RegistryView 视图 in 视图s)
+                    foreach (RegistryView 视图 in 视图组)
                     {
                         if (!删除键树(根, 视图, 键)) { 全部 = false; }
                     }
