@@ -831,7 +831,7 @@ namespace ShellCore
             {
                 if (owner.InvokeRequired)
                 {
-                    owner.BeginInvoke((Delegate)action);
+                    owner.BeginInvoke(action);
                 }
                 else
                 {
@@ -852,7 +852,7 @@ namespace ShellCore
             }
             try
             {
-                owner.Invoke((Delegate)action);
+                owner.Invoke(action);
             }
             catch
             {

@@ -116,7 +116,7 @@ namespace ShellCore
                 return;
             }
             // 所有桥接调用都在 UI 线程执行
-            ui.Invoke((System.Action)delegate
+            ui.Invoke(delegate
             {
                 try
                 {
