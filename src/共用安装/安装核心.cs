@@ -1066,8 +1066,7 @@ namespace 共用安装
         {
             if (文本 == null) { return "\"\""; }
             StringBuilder 组 = new StringBuilder("\"");
-            string 原文 = 文本;
-            foreach (char 字符 in 原文)
+            foreach (char 字符 in 文本)
             {
                 switch (字符)
                 {
